@@ -112,6 +112,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
                     //Add the workflow documentation
                     string documentation = GetWorkflowDocumentation(workflow, externalResourcesPath);
                     tfvcChanges.AddRange(this.CreateDocumentationChanges(client, documentation, workflowPath));
+                    tfvcChanges.AddRange(this.CreateReadmeChange(client, allFiles, workflowPath, workflow.Name));
                 }
                 else
                 {
@@ -172,7 +173,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             return result;
         }
 
-        private byte[] ExportWorkflow(Workflow workflow, string sharedResourcesPath, string externalResourcesPath)
+        internal byte[] ExportWorkflow(Workflow workflow, string sharedResourcesPath, string externalResourcesPath)
         {
             DiagnosticUtility.EventLog.LogWarning(sharedResourcesPath);
             DiagnosticUtility.EventLog.LogWarning(externalResourcesPath);
@@ -183,7 +184,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             return deploymentService.Export(exportDefinitions);
         }
 
-        private string GetWorkflowDocumentation(Workflow workflow, string sharedResourcesPath)
+        internal string GetWorkflowDocumentation(Workflow workflow, string sharedResourcesPath)
         {
             var result = string.Empty;
             if (workflow != null)
@@ -758,7 +759,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             return tfvcChanges;
         }
 
-        private string GetRootFolderName()
+        internal string GetRootFolderName()
         {
             string defaultName = "Sequence";
             string rootFolderName = WebConfigurationManager.AppSettings["RootFolderName"];

@@ -3,15 +3,15 @@ using System.Diagnostics;
 
 namespace SelleZo.Sequence.AppStudio.Vsts_v9
 {
-    public class Global
+    public class Global : System.Web.HttpApplication
     {
-        private Bootstrapper bootstrapper;
+        private static Bootstrapper bootstrapper;
 
         protected void Application_Start(object sender, EventArgs e)
         {
             try
             {
-                this.bootstrapper = Bootstrapper.Start();
+                bootstrapper = Bootstrapper.Start();
             }
             catch (Exception exception)
             {
@@ -24,7 +24,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts_v9
         {
             try
             {
-                this.bootstrapper?.Shutdown();
+                bootstrapper?.Shutdown();
             }
             catch (Exception exception)
             {

@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="SelleZo.Sequence.AppStudio.Vsts_v9.Global" %>
