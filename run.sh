@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 ROOT=$PWD RUN=$PWD/run
 SITE_URL=http://127.0.0.1:8090 STANDIN_URL=http://127.0.0.1:8091
-PACKAGES="mono-fastcgi-server4 nginx-light libmono-system-web-extensions4.0-cil libmono-system-web-services4.0-cil libmono-system-net-http4.0-cil ca-certificates-mono git"
+PACKAGES="mono-fastcgi-server4 nginx-light libmono-system-web-extensions4.0-cil libmono-system-web-services4.0-cil libmono-system-net-http4.0-cil ca-certificates-mono git curl"
 
 install() {
     dpkg -s $PACKAGES >/dev/null 2>&1 || { apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q $PACKAGES; }
@@ -36,7 +36,7 @@ start() {
 }
 
 stop() {
-    [ -f "$RUN/nginx.pid" ] && nginx -p "$RUN" -c "$ROOT/nginx.conf" -s stop || true
+    [ -f "$RUN/nginx.pid" ] && nginx -p "$RUN" -c "$ROOT/nginx.conf" -s stop 2>/dev/null || true
     for pid in "$RUN"/standin.pid "$RUN"/fastcgi.pid; do
         [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true
         rm -f "$pid"

@@ -35,6 +35,22 @@ namespace SelleZo.Sequence.AppStudio.Vsts.Tests
         }
 
         [Fact]
+        public void SaysWhenAzureDevOpsRefusesThePat()
+        {
+            Site.Restart("PAT", "not-the-pat");
+            try
+            {
+                Dialog dialog = Dialog.Open(Site.OrderApproval).Post("ButtonAdd", "WorkflowItemIDTextBox", "1");
+                Assert.StartsWith("VS30063: You are not authorized", dialog.Alert);
+                Assert.DoesNotContain("WorkItemLabel", dialog.Html);
+            }
+            finally
+            {
+                Site.Restart("PAT", "stand-in-pat");
+            }
+        }
+
+        [Fact]
         public void RemovesAWorkItem()
         {
             Dialog dialog = Dialog.Open(Site.OrderApproval).Post("ButtonAdd", "WorkflowItemIDTextBox", "1").Post("ButtonAdd", "WorkflowItemIDTextBox", "2");
