@@ -9,7 +9,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts.Tests
         [Fact]
         public void StartsTheSequenceHostWithTheSiteAndStopsItWithTheSite()
         {
-            Site.Restart("RootFolderName", "Sequence");
+            Site.Restart("RootFolderName", "Sequence"); // the same value: any change of Web.config restarts the site
 
             string[] events = Regex.Matches(Site.EventLog, "Sequence runtime (started|stopped)").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
             Assert.Equal("started", events.First());
