@@ -396,7 +396,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             var tfvcChanges = new List<TfvcChange>();
             foreach (FilePathes file in filePathes)
             {
-                var filePath = Path.Combine(file.VstsPath, file.FileName);
+                var filePath = file.VstsPath.TrimEnd('/') + "/" + file.FileName;
                 VersionControlChangeType changeType;
                 TfvcItem item = null;
 

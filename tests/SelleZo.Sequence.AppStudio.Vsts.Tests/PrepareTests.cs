@@ -2,6 +2,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts.Tests
 {
     using System;
     using System.Linq;
+    using System.Net;
     using System.Xml.Linq;
     using Xunit;
 
@@ -26,6 +27,11 @@ namespace SelleZo.Sequence.AppStudio.Vsts.Tests
             {
                 Site.Prepare(Site.OrderApproval);
                 Assert.Equal(1.01, Build(), 4);
+
+                // Without the setting the version can't be raised: the call fails, and the workflow it checked out is checked in again.
+                Site.Restart("IncrementType", null);
+                Assert.Throws<WebException>(() => Site.Prepare(Site.OrderApproval));
+                Assert.DoesNotContain(Site.SequenceData.Root.Elements("CheckOut"), c => (Guid)c.Attribute("element") == Site.OrderApproval);
             }
             finally
             {

@@ -39,13 +39,18 @@ namespace SelleZo.Sequence.AppStudio.Vsts.Tests
             }
         }
 
-        /// <summary>Sets an appSetting and puts the sample data back; ASP.NET restarts the application on the change.</summary>
+        /// <summary>Sets an appSetting (a null value leaves it out) and puts the sample data back; ASP.NET restarts the application on the change.</summary>
         public static void Restart(string key, string value)
         {
             int starts = Regex.Matches(EventLog, "runtime started").Count;
             File.Copy(SampleData, SiteFile("App_Data/Sequence.xml"), true);
             XDocument config = XDocument.Load(SiteFile("Web.config"));
-            config.Descendants("add").Single(a => (string)a.Attribute("key") == key).SetAttributeValue("value", value);
+            config.Descendants("add").SingleOrDefault(a => (string)a.Attribute("key") == key)?.Remove();
+            if (value != null)
+            {
+                config.Descendants("appSettings").Single().Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
+            }
+
             config.Save(SiteFile("Web.config"));
             for (int i = 0; i < 120 && Regex.Matches(EventLog, "runtime started").Count == starts; i++)
             {

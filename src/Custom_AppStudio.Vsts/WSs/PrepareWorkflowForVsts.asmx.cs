@@ -26,48 +26,54 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             ISourceControlService sourceControlService = engine.GetService<ISourceControlService>();
             var user = engine.GetCurrentUser();
 
-            var wasCheckedOut = false;
+            var wasCheckedOut = true;
 
             Workflow workflow = workflowDefinitionService.GetWorkflow(workflowId);
             if (workflow != null)
             {
-                using (WorkflowEditContext editContext = workflowDesignService.RequestEditContext(workflow))
+                try
                 {
-                    Workflow workflowClone = (Workflow)editContext.RootWorkflowElement;
-                    var versionExtension = workflowClone.Extensions.Find<SequenceEx.ProcessVersion.VersionExtension>();
-                    // If any items checked out by others - check them in
-                    // to prevent exception when creating packages
-
-                    if (sourceControlService.GetWorkflowElementsStatus(workflow).Any(t => t.Value.IsCheckedOut && t.Value.CheckedOutByUserId != user.UserId))
-                        sourceControlService.CheckIn(workflow, user.UserId, "Automatic before packaging", "On behalf of other", true);
-
-                    wasCheckedOut = sourceControlService.IsCheckedOut(workflow).IsCheckedOut;
-                    if (!wasCheckedOut)
+                    using (WorkflowEditContext editContext = workflowDesignService.RequestEditContext(workflow))
                     {
-                        sourceControlService.CheckOut(workflow, user.UserId, false);
-                    }
+                        Workflow workflowClone = (Workflow)editContext.RootWorkflowElement;
+                        var versionExtension = workflowClone.Extensions.Find<SequenceEx.ProcessVersion.VersionExtension>();
+                        // If any items checked out by others - check them in
+                        // to prevent exception when creating packages
 
-                    if (versionExtension == null)
-                    {
-                        DiagnosticUtility.EventLog.LogError("Version extension is not installed");
-                    }
-                    else
-                    {
-                        var incType = WebConfigurationManager.AppSettings["IncrementType"];
-                        if (incType.ToLower() == "minor")
+                        if (sourceControlService.GetWorkflowElementsStatus(workflow).Any(t => t.Value.IsCheckedOut && t.Value.CheckedOutByUserId != user.UserId))
+                            sourceControlService.CheckIn(workflow, user.UserId, "Automatic before packaging", "On behalf of other", true);
+
+                        wasCheckedOut = sourceControlService.IsCheckedOut(workflow).IsCheckedOut;
+                        if (!wasCheckedOut)
                         {
-                            versionExtension.Build += 0.01f;
+                            sourceControlService.CheckOut(workflow, user.UserId, false);
+                        }
+
+                        if (versionExtension == null)
+                        {
+                            DiagnosticUtility.EventLog.LogError("Version extension is not installed");
                         }
                         else
                         {
-                            versionExtension.Build += 1;
+                            var incType = WebConfigurationManager.AppSettings["IncrementType"];
+                            if (incType.ToLower() == "minor")
+                            {
+                                versionExtension.Build += 0.01f;
+                            }
+                            else
+                            {
+                                versionExtension.Build += 1;
+                            }
                         }
+                        editContext.SubmitChanges();
                     }
-                    editContext.SubmitChanges();
                 }
-                if (!wasCheckedOut)
+                finally
                 {
-                    sourceControlService.CheckIn(workflow, user.UserId, null, null, false);
+                    if (!wasCheckedOut)
+                    {
+                        sourceControlService.CheckIn(workflow, user.UserId, null, null, false);
+                    }
                 }
             }
         }
