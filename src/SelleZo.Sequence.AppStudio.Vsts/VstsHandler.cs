@@ -65,8 +65,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
         {
             string visualStudioRootPath = "$/" + WebConfigurationManager.AppSettings["ProjectName"] + "/" + GetRootFolderName();
             string externalResourcesPath = visualStudioRootPath + "/ExternalResources";
-            List<FilePathes> externalFiles = GetExternalFiles(workflowId, externalResourcesPath, sharedResourcesPath);
-            return externalFiles;
+            return GetExternalFiles(workflowId, externalResourcesPath, sharedResourcesPath);
         }
 
         public int UploadWorkflowToVsts(Workflow workflow, IEnumerable<int> workItemIds, string comment, string externalResourcesPath, List<FilePathes> selectedFiles, List<SqlScript> selectedScripts, string workflowsFolderName, bool includeWF, List<string> allFiles)
@@ -152,14 +151,12 @@ namespace SelleZo.Sequence.AppStudio.Vsts
 
         private VssConnection GetVssConnection()
         {
-            VssConnection connection = new VssConnection(new Uri(WebConfigurationManager.AppSettings["CollectionUri"]), new VssBasicCredential(string.Empty, WebConfigurationManager.AppSettings["PAT"]));
-            return connection;
+            return new VssConnection(new Uri(WebConfigurationManager.AppSettings["CollectionUri"]), new VssBasicCredential(string.Empty, WebConfigurationManager.AppSettings["PAT"]));
         }
 
         private T GetClient<T>(VssConnection connection) where T : VssHttpClientBase
         {
-            T result;
-            result = default(T);
+            T result = default(T);
 
             try
             {
@@ -178,7 +175,6 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             DiagnosticUtility.EventLog.LogWarning(sharedResourcesPath);
             DiagnosticUtility.EventLog.LogWarning(externalResourcesPath);
             var engine = WorkflowRuntime.Engine;
-            var definitionService = engine.GetService<IWorkflowDefinitionService>();
             var deploymentService = engine.GetService<IDeploymentService>();
             ExportDefinitions exportDefinitions = (ExportDefinitions)deploymentService.CreateExportDefinitions(workflow.Name, sharedResourcesPath, workflow.Id, externalResourcesPath);
             return deploymentService.Export(exportDefinitions);
@@ -194,8 +190,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
                     WorkflowDocumentationGenerator generator = new WorkflowDocumentationGenerator(workflow);
                     WorkflowDocumentationContext context = new WorkflowDocumentationContext(WorkflowRuntime.Engine, workflow);
                     result = generator.Generate(context);
-                    string regexStr = "(title_[^\"]*)";
-                    var regex = new Regex(regexStr);
+                    var regex = new Regex("(title_[^\"]*)");
                     result = regex.Replace(result, "");
                     return result;
                 }
@@ -206,8 +201,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
                 }
             }
 
-            result = "Workflow not found";
-            return result;
+            return "Workflow not found";
         }
 
         private IEnumerable<SqlScript> GetSQLScripts(Guid workflowId)
@@ -215,14 +209,12 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             try
             {
                 DependenciesFind dependenciesFind = new DependenciesFind();
-                IEnumerable<SqlScript> scripts = new List<SqlScript>();
-                return scripts;
+                return new List<SqlScript>();
             }
             catch (Exception ex)
             {
                 DiagnosticUtility.EventLog.LogError("Error in VSTS integration", ex);
-                IEnumerable<SqlScript> scripts = new List<SqlScript>();
-                return scripts;
+                return new List<SqlScript>();
             }
         }
 
@@ -232,14 +224,12 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             {
                 DependenciesFind dependenciesFind = new DependenciesFind();
                 dependenciesFind.Find(workflowId, false);
-                List<SqlScript> scripts = dependenciesFind.GetSqlScripts();
-                return scripts;
+                return dependenciesFind.GetSqlScripts();
             }
             catch (Exception ex)
             {
                 DiagnosticUtility.EventLog.LogError("Error in VSTS integration", ex);
-                List<SqlScript> scripts = new List<SqlScript>();
-                return scripts;
+                return new List<SqlScript>();
             }
         }
 
@@ -269,7 +259,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
                     ChangeWorkItemState(patchDocument, workItem);
                 }
 
-                WorkItem updatedWorkItem = witClient.UpdateWorkItemAsync(patchDocument, workItem.Id.Value).Result;
+                witClient.UpdateWorkItemAsync(patchDocument, workItem.Id.Value).Wait();
             }
         }
 
@@ -316,7 +306,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             var engine = WorkflowRuntime.Engine;
             IEnumerable<DeploymentExternalObject> externalObjects = DeploymentExternalObject.GetDeploymentExternalObjects(engine.GetServiceWithCheck<IWorkflowDefinitionService>().DataManager, workflowId);
             string vstsPath;
-            List<FilePathes> dictionary = new List<FilePathes>();
+            List<FilePathes> externalFiles = new List<FilePathes>();
             string fileName;
 
             foreach (DeploymentExternalObject deploymentExternalObject in externalObjects.Where(t => t.ExternalObjectType == ExternalObjectType.File))
@@ -325,11 +315,11 @@ namespace SelleZo.Sequence.AppStudio.Vsts
                 fileName = sharedResourcesPath + deploymentExternalObject.Path;
                 if (File.Exists(fileName))
                 {
-                    dictionary.Add(new FilePathes() { RealPath = fileName, VstsPath = vstsPath, FileName = Path.GetFileName(fileName), UpdateDate = File.GetLastWriteTime(fileName).ToString("dd-MMM-yyyy HHmmss") });
+                    externalFiles.Add(new FilePathes() { RealPath = fileName, VstsPath = vstsPath, FileName = Path.GetFileName(fileName), UpdateDate = File.GetLastWriteTime(fileName).ToString("dd-MMM-yyyy HHmmss") });
                 }
             }
 
-            return dictionary;
+            return externalFiles;
         }
 
         private IEnumerable<TfvcChange> CreateExternalFilesPaths(TfvcHttpClient client, Guid workflowId, string externalResourcesFolderPath, string sharedResourcesPath)
@@ -355,8 +345,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             var tfvcChanges = new List<TfvcChange>();
             tfvcChanges.AddRange(CreateFoldersChanges(client, vstsPaths.Distinct().ToArray()));
             tfvcChanges.AddRange(CreateExternalFilesChanges(client, filePathesToUpdate));
-            IEnumerable<TfvcChange> changes = tfvcChanges;
-            return changes;
+            return tfvcChanges;
         }
 
         private IEnumerable<TfvcChange> CreateExternalFilesPaths(TfvcHttpClient client, Guid workflowId, string externalResourcesFolderPath, string sharedResourcesPath, List<FilePathes> files)
@@ -724,9 +713,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             List<TfvcChange> tfvcChanges = new List<TfvcChange>();
             VersionControlChangeType changeType;
             TfvcItem item = null;
-            string path = null;
-
-            path = WorkflowPath + "/Documentation.html";
+            string path = WorkflowPath + "/Documentation.html";
             if (CheckIfItemExistsInVsts(client, path, ref item))
             {
                 changeType = VersionControlChangeType.Edit;
