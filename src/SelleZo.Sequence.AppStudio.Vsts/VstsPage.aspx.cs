@@ -45,9 +45,9 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             {
                 WorkItemData wiData = (WorkItemData)e.Row.DataItem;
 
-                Label lblWorkflowItem = e.Row.FindControl("WorkItemLabel") as Label;
-                lblWorkflowItem.Text = HttpUtility.HtmlEncode(wiData.Text);
-                lblWorkflowItem.ToolTip = wiData.Text;
+                Label lblWorkItem = e.Row.FindControl("WorkItemLabel") as Label;
+                lblWorkItem.Text = HttpUtility.HtmlEncode(wiData.Text);
+                lblWorkItem.ToolTip = wiData.Text;
             }
         }
 
@@ -104,7 +104,6 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             GridView gridView = (GridView)FindControl("WorkItemsGrid");
             Button okButton = (Button)FindControl("OkButton");
             Button cancelButton = (Button)FindControl("CancelButton");
-            CheckBox chkBoxComplatePrepartion = (CheckBox)this.FindControl("WorkflowPreparedCheckBox");
             
 
             Guid workflowId;
@@ -131,8 +130,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
                 txtWfName.Text = service.GetWorkflow(workflowId).Alias;
 
 
-                IDictionary<WorkflowElement, WorkflowElementSourceControlStatus> statuses = new Dictionary<WorkflowElement, WorkflowElementSourceControlStatus>();
-                statuses = WorkflowRuntime.Engine.GetService<SourceControlService>().GetWorkflowElementsStatus(workflowId);
+                IDictionary<WorkflowElement, WorkflowElementSourceControlStatus> statuses = WorkflowRuntime.Engine.GetService<SourceControlService>().GetWorkflowElementsStatus(workflowId);
                 bool enableInclude = true;
                 foreach (KeyValuePair<WorkflowElement, WorkflowElementSourceControlStatus> pair in statuses)
                 {
@@ -143,8 +141,8 @@ namespace SelleZo.Sequence.AppStudio.Vsts
                         break;
                     }
                 }
-                CheckBox incluedeWfCheckBox = (CheckBox)FindControl("includeWfCheckBox");
-                incluedeWfCheckBox.Enabled = enableInclude;
+                CheckBox includeWfCheckBox = (CheckBox)FindControl("includeWfCheckBox");
+                includeWfCheckBox.Enabled = enableInclude;
                 
             }
 
@@ -155,8 +153,6 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             VstsHandler handler = new VstsHandler();
 
             List<SqlScript> sqlScripts = handler.ViewAllSqlScripts(workflowId);
-
-            GridView gridSqlScript = (GridView)FindControl("ScriptsGrid");
 
             ScriptsGrid.DataSource = sqlScripts;
             ScriptsGrid.DataBind();
@@ -221,7 +217,6 @@ namespace SelleZo.Sequence.AppStudio.Vsts
 
                 DiagnosticUtility.EventLog.LogInformation("Started btnOkGitHub_Click function. (Alex)");
 
-                GridView gridView = (GridView)FindControl("WorkItemsGrid");
                 GridView gridExternalFiles = (GridView)FindControl("ExternalFilesGrid");
                 GridView gridScripts = (GridView)FindControl("ScriptsGrid");
                 TextBox tfsComment = (TextBox)FindControl("CommentTextBox");
@@ -312,7 +307,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
 
                 GitHubHandler handler = new GitHubHandler();
 
-                handler.UploadWorkflowToGitHub(wf, workItemIds, tfsComment.Text.ToString() ?? "", Server.MapPath("~/ExternalResources"),
+                handler.UploadWorkflowToGitHub(wf, workItemIds, tfsComment.Text ?? "", Server.MapPath("~/ExternalResources"),
                     filePathesList, sqlList, deployMethod, includeWfCheckBox.Checked, filePaths);
 
                 string message = "GitHub changeset was successfully created.";
@@ -333,7 +328,6 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             {
                 DiagnosticUtility.EventLog.LogInformation("Started btnOk_Click function. (Alex)");
                 VstsHandler handler = new VstsHandler();
-                GridView gridView = (GridView)FindControl("WorkItemsGrid");
                 GridView gridExternalFiles = (GridView)FindControl("ExternalFilesGrid");
                 GridView gridScripts = (GridView)FindControl("ScriptsGrid");
                 TextBox tfsComment = (TextBox)FindControl("CommentTextBox");
@@ -423,7 +417,7 @@ namespace SelleZo.Sequence.AppStudio.Vsts
                 }
 
                 
-                int changesetId = handler.UploadWorkflowToVsts(wf, workItemIds, "This changeset was created by " + WorkflowRuntime.Engine.GetCurrentUser().CurrentUserInfo.DisplayName + "." + tfsComment.Text.ToString(), Server.MapPath("~/ExternalResources"),
+                int changesetId = handler.UploadWorkflowToVsts(wf, workItemIds, "This changeset was created by " + WorkflowRuntime.Engine.GetCurrentUser().CurrentUserInfo.DisplayName + "." + tfsComment.Text, Server.MapPath("~/ExternalResources"),
                     filePathesList, sqlList, deployMethod, includeWfCheckBox.Checked, filePaths);
 
                 string message = "Changeset #" + changesetId.ToString() + " was successfully created.";
@@ -471,7 +465,6 @@ namespace SelleZo.Sequence.AppStudio.Vsts
             DiagnosticUtility.EventLog.LogInformation("senderButton: " + btnAction.Text);
 
 
-            GridView gridView = (GridView)FindControl("WorkItemsGrid");
             TextBox workflowItemIdTextBox = (TextBox)FindControl("WorkflowItemIDTextBox");
 
             int id = int.Parse(workflowItemIdTextBox.Text);
@@ -503,8 +496,6 @@ namespace SelleZo.Sequence.AppStudio.Vsts
         }
         protected void ddlDeployMethod_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-
-            DropDownList ddlDeployMethod = this.FindControl("ddlDeploymethod") as DropDownList;
         }
 
         private void RegisterControlOnClient(string clientId, Control control)
